@@ -102,7 +102,6 @@ namespace EngineNamespace
 
                 m_static = new bool?[m_start.Length];
                 m_pixels = new int[m_width * m_height];
-                m_level = 1.0f;
                 m_loaded = true;
                 return video.FrameRate;
             }
