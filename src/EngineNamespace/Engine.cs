@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 
 using FFMpegCore;
-using FFMpegCore.Pipes;
 
 namespace EngineNamespace
 {
@@ -65,21 +64,22 @@ namespace EngineNamespace
                 m_height = video.Height;
 
                 m_status("Decoding...");
-                MemoryStream raw = new MemoryStream();
-                FFMpegArguments.FromFileInput(filename)
-                    .OutputToPipe(new StreamPipeSink(raw), o => o.WithVideoCodec("rawvideo").ForceFormat("rawvideo").ForcePixelFormat("bgra"))
-                    .NotifyOnProgress(p => m_progress(p), info.Duration)
-                    .ProcessSynchronously();
-
-                int frameBytes = m_width * m_height * 4;
-                byte[] bytes = raw.GetBuffer();
-                m_frames = new List<int[]>();
-                for (long offset = 0; offset + frameBytes <= raw.Length; offset += frameBytes)
+                // Decoded to a temporary file: through a pipe, FFMpegCore may drop what ffmpeg wrote
+                // last when ffmpeg ends before the pipe has been read.
+                string rawFile = Path.GetTempFileName();
+                try
                 {
-                    int[] frame = new int[m_width * m_height];
-                    Buffer.BlockCopy(bytes, (int)offset, frame, 0, frameBytes);
-                    m_frames.Add(frame);
+                    FFMpegArguments.FromFileInput(filename)
+                        .OutputToFile(rawFile, true, o => o.WithVideoCodec("rawvideo").ForceFormat("rawvideo").ForcePixelFormat("bgra"))
+                        .NotifyOnProgress(p => m_progress(p), info.Duration)
+                        .ProcessSynchronously();
+                    readFrames(rawFile);
                 }
+                finally
+                {
+                    File.Delete(rawFile);
+                }
+
                 if (m_frames.Count == 0)
                     return -1;
                 m_progress(100);
@@ -108,6 +108,25 @@ namespace EngineNamespace
             catch (Exception)
             {
                 return -1;
+            }
+        }
+
+        /// <summary>
+        /// Reads the decoded bgra frames, one pixel an int.
+        /// </summary>
+        private void readFrames(string rawFile)
+        {
+            int frameBytes = m_width * m_height * 4;
+            byte[] bytes = new byte[frameBytes];
+            m_frames = new List<int[]>();
+            using (FileStream raw = File.OpenRead(rawFile))
+            {
+                while (raw.Read(bytes, 0, frameBytes) == frameBytes)
+                {
+                    int[] frame = new int[m_width * m_height];
+                    Buffer.BlockCopy(bytes, 0, frame, 0, frameBytes);
+                    m_frames.Add(frame);
+                }
             }
         }
 
