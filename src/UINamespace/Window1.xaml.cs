@@ -97,13 +97,19 @@ namespace UINamespace
             bool loadingFirstTime = true;
 
             // A second load replaces the previous engine. It is disposed and collected before the
-            // new one is built.
+            // new one is built, on the UI thread and behind what is already queued there, so no
+            // timer tick or mouse handler is using it; the timer is stopped there too, so a tick
+            // that was running can't restart it.
             if (m_pdvEngine != null)
             {
                 loadingFirstTime = false;
 
-                m_pdvEngine.Dispose();
-                m_pdvEngine = null;
+                Dispatcher.Invoke((Action)(() =>
+                {
+                    m_timer.IsEnabled = false;
+                    m_pdvEngine.Dispose();
+                    m_pdvEngine = null;
+                }), DispatcherPriority.Normal);
                 GC.Collect();
             }
 
@@ -193,6 +199,11 @@ namespace UINamespace
 
         bool LoadVideo(string filename)
         {
+            // One load at a time: a video given while another is still loading is refused, so the
+            // loader threads don't race and closing the window still finds the running one.
+            if ((m_t != null) && m_t.IsAlive)
+                return false;
+
             myLabel.Visibility = Visibility.Hidden;
             m_filename = filename;
             // Loading runs on its own thread so the window keeps pumping messages. Status and
