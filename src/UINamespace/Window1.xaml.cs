@@ -287,7 +287,7 @@ namespace UINamespace
             double scale = m_pdvEngine.width() / myImage.Width;
             Point mp = Mouse.GetPosition(myImage);
             int x = (int)Math.Round(mp.X * scale);
-            int y = (int)Math.Round(Mouse.GetPosition(myImage).Y * scale);
+            int y = (int)Math.Round(mp.Y * scale);
 
             // Points outside the frame are passed to the highlight call as -1, -1, so highlighting
             // still runs while the pointer is off the video.
@@ -387,7 +387,7 @@ namespace UINamespace
                 double scale = m_pdvEngine.width() / myImage.Width;
                 Point mp = Mouse.GetPosition(myImage);
                 int x = (int)Math.Round(mp.X * scale);
-                int y = (int)Math.Round(Mouse.GetPosition(myImage).Y * scale);
+                int y = (int)Math.Round(mp.Y * scale);
 
                 // A stroke starts only after both axes have moved more than 2 pixels from a
                 // recorded press. The -1 reset after release and the > 0 test keep presses at X or
@@ -409,7 +409,7 @@ namespace UINamespace
             double scale = m_pdvEngine.width() / myImage.Width;
             Point mp = Mouse.GetPosition(myImage);
             int x = (int)Math.Round(mp.X * scale);
-            int y = (int)Math.Round(Mouse.GetPosition(myImage).Y * scale);
+            int y = (int)Math.Round(mp.Y * scale);
 
             // Set the click position
             m_mdX = x;
